@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using Independentsoft.Exchange;
 using WorkBook.CalendarSync.Base;
-using WorkBook.CalendarSync.Exchange;
 
 
 namespace WorkBook.CalendarSync.ExchangeWebService
