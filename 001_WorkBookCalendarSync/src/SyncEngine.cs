@@ -81,6 +81,7 @@ namespace WorkBook.CalendarSync
 
         public void StartSync(IQueryable<WorkBook.CalendarSync.Base.CalendarEvent> exchEvents, Emp emp)
         {
+            this.cEvents = exchEvents;
             // One-week cutoff, used by the import procedure and to skip older server events.
             var dt = DateTime.Now.AddDays(-7);
             dataContext.MsExchSyncExchWbExport(emp.EmpId);
