@@ -104,13 +104,14 @@ namespace System.Data.SqlServerCe
 
         public override int ExecuteNonQuery()
         {
+            MySqlCommand command = Rewritten();
             Match exec = Exec.Match(CommandText);
             if (!exec.Success)
-                return Rewritten().ExecuteNonQuery();
+                return command.ExecuteNonQuery();
 
             // EXEC @RETURN_VALUE = [dbo].[Name] @A = @p0, @B = @p1 OUTPUT: the procedure is called
             // with its arguments matched by name, and its output values are handed back.
-            var call = new MySqlCommand(exec.Groups[1].Value + "." + exec.Groups[2].Value, connection.Inner, transaction == null ? null : transaction.Inner);
+            var call = new MySqlCommand(exec.Groups[1].Value + "." + exec.Groups[2].Value, command.Connection, command.Transaction);
             call.CommandType = CommandType.StoredProcedure;
             MatchCollection arguments = ExecArgument.Matches(exec.Groups[3].Value);
             foreach (Match argument in arguments)
