@@ -240,8 +240,10 @@ namespace WorkBook.CalendarSync.ExchangeWebService
             }
             catch (Exception er)
             {
-                // se is null if the SyncEngine constructor itself threw, in which case this line
-                // throws a NullReferenceException out of StartSync.
+                // se is null if the SyncEngine constructor itself threw; that error goes on to the
+                // caller, as there is no engine to log it.
+                if (se == null)
+                    throw;
                 se.LogThis(string.Format("{0}: {1}", DateTime.Now, er.Message));
             }
         }

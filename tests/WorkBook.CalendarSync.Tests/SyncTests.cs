@@ -236,7 +236,7 @@ namespace WorkBook.CalendarSync.Tests
             db.ExecuteCommand("DELETE FROM SysVal WHERE Name = 'ExchangeSyncLastAction'");
             Todo("Report");
 
-            Assert.ThrowsAny<Exception>(() => Sync());
+            Assert.Throws<ArgumentNullException>(() => Sync());
             Assert.False(File.Exists(exchange.Url));
         }
     }
