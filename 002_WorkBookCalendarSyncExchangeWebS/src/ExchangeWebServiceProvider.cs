@@ -142,7 +142,7 @@ namespace WorkBook.CalendarSync.ExchangeWebService
                 ItemId deleteId = new ItemId(eventId);
                 Response response = service.DeleteItem(deleteId);
                 // Returns true only on a Success response; any exception also returns false. The
-                // caller logs the item as deleted whatever the result.
+                // caller logs a false result as a failed delete.
                 return response.ResponseClass == ResponseClass.Success ? true : false;
             }
             catch(Exception)
@@ -226,8 +226,10 @@ namespace WorkBook.CalendarSync.ExchangeWebService
 
                     foreach (CalendarEvent oCalendarEvent in se.cEventNeedToBeDeleted)
                     {
-                        DeleteUserEvent(oCalendarEvent.Id);
-                        se.LogThis("Deleted on Exch: " + oCalendarEvent.Subject);
+                        if (DeleteUserEvent(oCalendarEvent.Id))
+                            se.LogThis("Deleted on Exch: " + oCalendarEvent.Subject);
+                        else
+                            se.LogThis(String.Format("Delete fejl: {0}", oCalendarEvent.Subject));
 
                     }
 
