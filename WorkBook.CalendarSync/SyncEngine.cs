@@ -83,13 +83,13 @@ namespace WorkBook.CalendarSync
         {
             this.cEvents = exchEvents;
             // One-week cutoff, used by the import procedure and to skip older server events.
-            var dt = DateTime.Now.AddDays(-7);
+            var weekAgo = DateTime.Now.AddDays(-7);
             dataContext.MsExchSyncExchWbExport(emp.EmpId);
             
 
             int? did = 0;
             dataContext.MsExchSyncExchWbExport(emp.EmpId);
-            dataContext.MsExchSyncExchTodoImport(emp.EmpId, dt, false, ref did);
+            dataContext.MsExchSyncExchTodoImport(emp.EmpId, weekAgo, false, ref did);
 
             this.cEventNeedToBeAdded = new List<WorkBook.CalendarSync.Base.CalendarEvent>();
             this.cEventNeedToBeDeleted = new List<WorkBook.CalendarSync.Base.CalendarEvent>();
@@ -152,8 +152,8 @@ namespace WorkBook.CalendarSync
             
             // Events tagged "WorkBook" were exported from the database, so importing them would
             // duplicate tasks.
-            var itemzz = newWbTodos.Where(x=>x.EndDate > dt && !x.Categori.Contains("WorkBook"));
-            foreach (var item in itemzz )
+            var importItems = newWbTodos.Where(x=>x.EndDate > weekAgo && !x.Categori.Contains("WorkBook"));
+            foreach (var item in importItems )
             {
                 MsExchSyncExchTodo etodo = new MsExchSyncExchTodo();
                 etodo.Body = item.Body;
@@ -174,7 +174,7 @@ namespace WorkBook.CalendarSync
                 dataContext.SubmitChanges();
             }
 
-            LogThis(string.Format("Added {0} items on WB", itemzz.Count()));
+            LogThis(string.Format("Added {0} items on WB", importItems.Count()));
 
             // Unsynced tasks whose GUID is absent from cEvents are removed; any lookup exception
             // removes the task as well.
@@ -225,22 +225,22 @@ namespace WorkBook.CalendarSync
             // A non-numeric taskId leaves id at 0. SubmitChanges runs even when no task matches.
             int.TryParse(taskId, out id);
 
-            var items = this.dataContext.MsExchSyncWbTodos.Where(x => x.RecId == id).FirstOrDefault();
+            var todo = this.dataContext.MsExchSyncWbTodos.Where(x => x.RecId == id).FirstOrDefault();
 
-            if (items != null)
+            if (todo != null)
             {
-                items.GUID = guid;
-                items.LastSync = DateTime.Now;
+                todo.GUID = guid;
+                todo.LastSync = DateTime.Now;
             }
             this.dataContext.SubmitChanges();
         }
 
         public void UpdateItem(MsExchSyncWbTodo item)
         {
-            var s = dataContext.MsExchSyncWbTodos.Where(x => x.RecId == item.RecId).FirstOrDefault();
-            if (s != null)
+            var todo = dataContext.MsExchSyncWbTodos.Where(x => x.RecId == item.RecId).FirstOrDefault();
+            if (todo != null)
             {
-                s = item;
+                todo = item;
                 dataContext.SubmitChanges();
             }
         }
