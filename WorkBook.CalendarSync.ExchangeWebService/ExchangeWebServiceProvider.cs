@@ -100,8 +100,6 @@ namespace WorkBook.CalendarSync.ExchangeWebService
                     }
                     else
                     {
-                        Independentsoft.Exchange.Priority prio = (Independentsoft.Exchange.Priority)item.Priority.Value;
-
                         Property body = new Property(ItemPropertyPath.Body, new Independentsoft.Exchange.Body(item.Body));
                         Property subject = new Property(ItemPropertyPath.Subject, item.Subject);
                         Property startTime = new Property(TaskPropertyPath.StartDate, item.StartDate.Value);
@@ -115,7 +113,7 @@ namespace WorkBook.CalendarSync.ExchangeWebService
                         properties.Add(priority);
                     }
 
-                    Response response = service.UpdateItem(tmpItem.ItemId, properties);
+                    service.UpdateItem(tmpItem.ItemId, properties);
                     // Stamps LastSync five seconds ahead of now, so the sync time lands after the
                     // modification time that this update gives the mailbox item.
                     item.LastSync = DateTime.Now.AddSeconds(5);
@@ -143,7 +141,7 @@ namespace WorkBook.CalendarSync.ExchangeWebService
                 Response response = service.DeleteItem(deleteId);
                 // Returns true only on a Success response; any exception also returns false. The
                 // caller logs a false result as a failed delete.
-                return response.ResponseClass == ResponseClass.Success ? true : false;
+                return response.ResponseClass == ResponseClass.Success;
             }
             catch(Exception)
             {
@@ -204,9 +202,7 @@ namespace WorkBook.CalendarSync.ExchangeWebService
 
                     foreach (MsExchSyncWbTodo item in se.cEventNeedToBeUpdated)
                     {
-                        bool result = UpdateUserEvent(item);
-
-                        if (result == false)
+                        if (!UpdateUserEvent(item))
                         {
                             // Failed updates are only logged, and se.UpdateItem is not called for
                             // them.
